@@ -385,7 +385,7 @@ public partial class MainWindow : Window
             LoginPassword.Clear();
             accountTimer.Start();
         }
-        catch (ApiException error) when (error.Status is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden or HttpStatusCode.TooManyRequests or HttpStatusCode.ServiceUnavailable)
+        catch (ApiException error) when (error.Status is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden or (HttpStatusCode)429 or HttpStatusCode.ServiceUnavailable)
         {
             ShowLoginError(error.Message);
         }
@@ -751,7 +751,7 @@ public partial class MainWindow : Window
             // WaitForExit blocks, so it runs off the UI thread to keep the window responsive while
             // the game runs.
             await Task.Run(() => gameProcess.WaitForExit());
-            LauncherLog.Event("game.exit", exitCode: gameProcess.ExitCode);
+            LauncherLog.Event("game.exit", value: gameProcess.ExitCode);
             // A crash dialog appears only for the session that started the game. The window is
             // shown again first, because ShowDialog would otherwise target a hidden window.
             if (gameProcess.ExitCode != 0 && generation == sessionGeneration)
