@@ -31,7 +31,9 @@ namespace Oven.Launcher
 
         public static void Clear(Uri baseUri)
         {
-            File.Delete(FilePath(baseUri));
+            // File.Delete throws when the Oven folder itself is missing.
+            string path = FilePath(baseUri);
+            if (File.Exists(path)) File.Delete(path);
         }
     }
 }

@@ -50,7 +50,7 @@ namespace CmlLib.Core
         public async Task<MVersion> GetVersionAsync(string name, CancellationToken cancellation)
         {
             if (versions == null) await GetAllVersionsAsync(cancellation);
-            if (!versions.TryGetValue(name, out var version)) throw new KeyNotFoundException("Version not found: " + name);
+            if (!versions.TryGetValue(name, out var version)) throw new FileNotFoundException("Missing game file: " + Path.Combine(path.Versions, name, name + ".json"));
             version.Parent = version.InheritsFrom == null ? null : await GetVersionAsync(version.InheritsFrom, cancellation);
             return version;
         }
