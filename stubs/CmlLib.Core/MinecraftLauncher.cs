@@ -90,10 +90,8 @@ namespace CmlLib.Core
         {
             string name = Environment.OSVersion.Platform == PlatformID.Win32NT ? "java.exe" : "java";
             string home = Environment.GetEnvironmentVariable("JAVA_HOME");
-            if (!string.IsNullOrEmpty(home) && File.Exists(Path.Combine(home, "bin", name))) return Path.GetFullPath(Path.Combine(home, "bin", name));
-            foreach (var folder in (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator).Where(f => f.Length > 0))
-                if (File.Exists(Path.Combine(folder, name))) return Path.GetFullPath(Path.Combine(folder, name));
-            return null;
+            var folders = (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator).Prepend(string.IsNullOrEmpty(home) ? "" : Path.Combine(home, "bin"));
+            return folders.Where(f => f.Length > 0).Select(f => Path.Combine(f, name)).Where(File.Exists).Select(Path.GetFullPath).FirstOrDefault();
         }
 
         public async Task<Process> BuildProcessAsync(string name, MLaunchOption option, CancellationToken cancellation)

@@ -31,9 +31,11 @@ manifest["files"] = new JsonArray(packFiles.Select(file => (JsonNode)new JsonObj
 static string NewToken() => Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 static IResult Problem(int status, string detail) => Results.Json(new { detail }, statusCode: status);
 string Uuid(string username) => Convert.ToHexStringLower(MD5.HashData(Encoding.UTF8.GetBytes("Oven:" + username.ToLowerInvariant())));
+// A user without an upload has the default skin, revision 0, in the model users.json gives.
+(byte[]? Png, string Model, int Revision) Skin(User user) => skins.TryGetValue(user.Username, out var uploaded) ? uploaded : (null, user.SkinModel, 0);
 object Profile(User user)
 {
-    (byte[]? Png, string Model, int Revision) skin = skins.TryGetValue(user.Username, out var uploaded) ? uploaded : (null, user.SkinModel, 0);
+    var skin = Skin(user);
     return new { id = Uuid(user.Username), username = user.Username, rank = user.Rank, skin_model = skin.Model, skin_revision = skin.Revision.ToString() };
 }
 
@@ -65,10 +67,9 @@ v1.MapGet("me", (HttpContext context) => Results.Json(Profile(Current(context)))
 
 v1.MapGet("me/skin", (HttpContext context) =>
 {
-    var user = Current(context);
-    (byte[] Png, string Model, int Revision) skin = skins.TryGetValue(user.Username, out var uploaded) ? uploaded : (File.ReadAllBytes(Path.Combine(data, "steve.png")), user.SkinModel, 0);
+    var skin = Skin(Current(context));
     context.Response.Headers["X-Skin-Model"] = skin.Model;
-    return Results.Bytes(skin.Png, "image/png");
+    return Results.Bytes(skin.Png ?? File.ReadAllBytes(Path.Combine(data, "steve.png")), "image/png");
 });
 
 v1.MapPut("me/skin", async (HttpContext context, string? model) =>
