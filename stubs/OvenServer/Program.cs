@@ -15,6 +15,7 @@ var json = new JsonSerializerOptions { PropertyNamingPolicy = JsonNamingPolicy.S
 var users = JsonSerializer.Deserialize<List<User>>(File.ReadAllText(Path.Combine(data, "users.json")), json)!.ToDictionary(u => u.Username, StringComparer.OrdinalIgnoreCase);
 var sessions = new ConcurrentDictionary<string, string>();
 var gameSessions = new ConcurrentDictionary<string, string>();
+byte[] defaultSkin = File.ReadAllBytes(Path.Combine(data, "steve.png"));
 var skins = new ConcurrentDictionary<string, (byte[] Png, string Model, int Revision)>(StringComparer.OrdinalIgnoreCase);
 
 // The manifest's files are the files under pack/, each served by its SHA-256.
@@ -69,7 +70,7 @@ v1.MapGet("me/skin", (HttpContext context) =>
 {
     var skin = Skin(Current(context));
     context.Response.Headers["X-Skin-Model"] = skin.Model;
-    return Results.Bytes(skin.Png ?? File.ReadAllBytes(Path.Combine(data, "steve.png")), "image/png");
+    return Results.Bytes(skin.Png ?? defaultSkin, "image/png");
 });
 
 v1.MapPut("me/skin", async (HttpContext context, string? model) =>

@@ -17,7 +17,7 @@ public class ApiClientTests : TempHome
         {
             if (context.Request.HttpMethod == "GET" && context.Request.Url.AbsolutePath == "/yggdrasil/")
             {
-                context.Response.OutputStream.Write(Encoding.UTF8.GetBytes("{\"meta\":{}}"), 0, 11);
+                Write(context.Response, "{\"meta\":{}}");
                 return;
             }
             Assert.Equal("POST /yggdrasil/authserver/invalidate", context.Request.HttpMethod + " " + context.Request.Url.AbsolutePath);
