@@ -59,9 +59,9 @@ public static class GameLauncher
         foreach(var file in seen){var i=file.IndexOf('/');while(i>=0){if(seen.Contains(file.Substring(0,i)))throw new InvalidDataException("Путь файла в сборке совпадает с папкой.");i=file.IndexOf('/',i+1);}}
     }
     /// <summary>
-    /// The "api:" plus hash form is accepted without a URL check. These files come through
-    /// ApiClient in SynchronizePackAsync, not through Download. Every other entry needs an absolute
-    /// https URL with no user info and no fragment.
+    /// The "api:" plus hash form is accepted without a URL check. Download fetches these files
+    /// through ApiClient, not over plain HTTP. Every other entry needs an absolute https URL with
+    /// no user info and no fragment.
     /// </summary>
     private static void ValidateFile(PackFile? file) { if(file!=null&&HashPattern.IsMatch(file.Sha256??"")&&file.Url=="api:"+file.Sha256)return;if(file==null||!HashPattern.IsMatch(file.Sha256??"")||!Uri.TryCreate(file.Url,UriKind.Absolute,out var u)||u.Scheme!="https"||!string.IsNullOrEmpty(u.UserInfo)||!string.IsNullOrEmpty(u.Fragment))throw new InvalidDataException("Файл сборки должен иметь HTTPS-адрес и SHA-256."); }
     public static string SafePackPath(string root,string relative)
@@ -81,11 +81,12 @@ public static class GameLauncher
         for(string? current=path;!string.IsNullOrEmpty(current);current=Path.GetDirectoryName(current))if((File.Exists(current)||Directory.Exists(current))&&(File.GetAttributes(current)&FileAttributes.ReparsePoint)!=0)throw new InvalidDataException("Папка игры не должна содержать символические ссылки.");
     }
     private static string Hash(string path) { using var sha=SHA256.Create(); using var stream=File.OpenRead(path);return BitConverter.ToString(sha.ComputeHash(stream)).Replace("-","").ToLowerInvariant(); }
-    private static async Task Download(PackFile file,string destination,CancellationToken cancellation)
+    private static async Task Download(PackFile file,string destination,CancellationToken cancellation,ApiClient? api=null)
     {
         // A destination whose hash already matches is left alone. The download goes to a uniquely
         // named .part file, so an existing file is only replaced after the hash check passes.
         ValidateFile(file);CheckReparse(destination);if(File.Exists(destination)&&Hash(destination)==file.Sha256)return;Directory.CreateDirectory(Path.GetDirectoryName(destination)!);var temp=destination+"."+Guid.NewGuid().ToString("N")+".part";
+        if(file.Url=="api:"+file.Sha256){if(api==null)throw new IOException("Для загрузки требуется вход в аккаунт.");await api.DownloadPackFileAsync(file.Sha256,destination,cancellation);return;}
         try
         {
             using var http=new HttpClient(new HttpClientHandler{AllowAutoRedirect=false,UseCookies=false}){Timeout=TimeSpan.FromMinutes(15)};var url=new Uri(file.Url);
@@ -120,8 +121,8 @@ public static class GameLauncher
         var launcher=new MinecraftLauncher(new MinecraftPath(root));launcher.FileProgressChanged+=(_,e)=>progress.Report(new LaunchProgress{Title="Файлы Minecraft",Percent=e.TotalTasks>0?100.0*e.ProgressedTasks/e.TotalTasks:0});
         progress.Report(new LaunchProgress{Title="Подготовка Minecraft 1.21.1"});await launcher.InstallAsync(pack.Minecraft,cancellation);
         var vanilla=await launcher.GetVersionAsync(pack.Minecraft,cancellation);string? java=launcher.GetJavaPath(vanilla);if(string.IsNullOrEmpty(java)||!File.Exists(java))throw new IOException("Не удалось установить Java 21.");
-        string cache=Path.Combine(root,"oven-runtime");string agent=Path.Combine(cache,"authlib-"+pack.Authlib.Sha256+".jar");await Download(pack.Authlib,agent,cancellation);
-        string installer=Path.Combine(cache,"neoforge-"+pack.Installer.Sha256+".jar");await Download(pack.Installer,installer,cancellation);
+        string cache=Path.Combine(root,"oven-runtime");string agent=Path.Combine(cache,"authlib-"+pack.Authlib.Sha256+".jar");await Download(pack.Authlib,agent,cancellation,api);
+        string installer=Path.Combine(cache,"neoforge-"+pack.Installer.Sha256+".jar");await Download(pack.Installer,installer,cancellation,api);
         string version="neoforge-"+pack.NeoForge;string marker=Path.Combine(cache,"neoforge-"+pack.Installer.Sha256+".installed");string versionFolder=Path.Combine(root,"versions",version);
         // The marker is keyed by the installer hash, so a different installer triggers a new
         // install. The install also reruns if the version json is gone.
@@ -161,7 +162,7 @@ public static class GameLauncher
             string local=SafePackPath(root,file.Path);if(File.Exists(local)&&(IsPersonal(file.Path)||Matches(pack.FirstIgnore,file.Path)||Hash(local)==file.Sha256))continue;string staged=Path.Combine(stage,file.Sha256);
             // Staged files are named by hash, so a verified copy from an earlier run is reused
             // instead of fetched again.
-            if(file.Url=="api:"+file.Sha256){if(api==null)throw new IOException("Для загрузки требуется вход в аккаунт.");if(!File.Exists(staged)||Hash(staged)!=file.Sha256)await api.DownloadPackFileAsync(file.Sha256,staged,cancellation);}else await Download(file,staged,cancellation);changed.Add(file);
+            await Download(file,staged,cancellation,api);changed.Add(file);
         }
         cancellation.ThrowIfCancellationRequested();string backup=Path.Combine(root,"oven-backups",DateTime.UtcNow.ToString("yyyyMMdd-HHmmss")+"-"+Guid.NewGuid().ToString("N"));var movedOldOnly=new List<string>();var replacedOld=new List<string>();
         try

@@ -702,13 +702,13 @@ public partial class MainWindow : Window
         int generation = sessionGeneration;
         GameSession session = null;
         PreparedGame prepared = null;
-        bool hidden = false;
+        bool hidden = false, refreshFailed = false;
         try
         {
             // A failed refresh has already shown its own message (session expired or no
-            // connection), so the launch stops silently. It returns before any progress UI is
-            // shown.
-            if (!await RefreshAccountAsync()) return;
+            // connection), so the launch stops without another one, and the final reset leaves
+            // that message in place. A refresh already in flight is not waited for.
+            if (!refreshBusy && !await RefreshAccountAsync()) { refreshFailed = true; return; }
             ProgressPanel.Visibility = Visibility.Visible;
             SetLaunchAction(true, "Остановить");
             ProgressLabel.Text = "Проверяем обновления";
@@ -738,8 +738,8 @@ public partial class MainWindow : Window
             // The returned guard is disposed when this try block exits, which is after the game
             // has exited.
             using var gameGuard = GameLauncher.StartPrivate(gameProcess);
-            PlayButton.IsEnabled = false;
             SetLaunchAction(false, "В игре");
+            PlayButton.IsEnabled = false;
             ProgressLabel.Text = "Игра запущена";
             LaunchProgress.Value = 100;
             PercentLabel.Text = "";
@@ -790,8 +790,8 @@ public partial class MainWindow : Window
             // ClearAccount has already reset the UI, and the login overlay must stay in place.
             if (generation == sessionGeneration)
             {
-                ResetLaunch();
                 UpdateRankBadge();
+                if (!refreshFailed) ResetLaunch();
             }
             // With "close after launch" the window was hidden while the game ran. A hidden
             // launcher would otherwise linger with no visible window, so it closes once the game
