@@ -15,9 +15,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
-using CmlLib.Core;
 using Microsoft.Win32;
-using Oven.Launcher;
 
 namespace Oven.Launcher
 {

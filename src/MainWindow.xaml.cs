@@ -18,8 +18,6 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using System.Xml;
 using Microsoft.Win32;
-using CmlLib.Core;
-using CmlLib.Core.Auth;
 
 namespace Oven.Launcher;
 
