@@ -159,7 +159,7 @@ namespace Oven.Launcher
                     // shorter than 400 characters. Malformed error bodies keep the generic text.
                     if (!String.IsNullOrWhiteSpace(error.Detail) && error.Detail.Length < 400) message = error.Detail;
                 }
-                catch (System.Runtime.Serialization.SerializationException) { }
+                catch (SerializationException) { }
                 catch (System.Xml.XmlException) { }
                 throw new ApiException(response.StatusCode, message);
             }

@@ -5,7 +5,7 @@ namespace Oven.Launcher
 {
     public partial class App : Application
     {
-        protected override void OnStartup(System.Windows.StartupEventArgs e)
+        protected override void OnStartup(StartupEventArgs e)
         {
             // When started as the updater helper, the app shuts down without opening MainWindow.
             if (LauncherUpdater.HandleHelper(e.Args)) { StartupUri = null; Shutdown(); return; }

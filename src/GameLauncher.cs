@@ -10,6 +10,7 @@ using System.Security.AccessControl;
 using System.Security.Cryptography;
 using System.Security.Principal;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using CmlLib.Core;
@@ -24,7 +25,7 @@ public static class GameLauncher
 {
     private static readonly string[] RuntimeRoots = ["assets", "libraries", "versions", "runtime", "oven-runtime", "oven-backups", ".oven-update.lock", "launcher_profiles.json"];
     private static readonly string[] PersonalRoots = ["shaderpacks", "resourcepacks", "saves", "screenshots", "logs", "crash-reports"];
-    private static readonly System.Text.RegularExpressions.Regex HashPattern = new("\\A[0-9a-f]{64}\\z");
+    private static readonly Regex HashPattern = new("\\A[0-9a-f]{64}\\z");
     private sealed class ArgumentFile(string path) : IDisposable
     {
         public void Dispose()
@@ -38,8 +39,8 @@ public static class GameLauncher
     /// Only the first segment of a forward-slash path is compared, case-insensitively.
     /// </summary>
     public static bool IsRuntime(string path)=>RuntimeRoots.Contains(path.Split('/')[0],StringComparer.OrdinalIgnoreCase);
-    public static bool IsPersonal(string path)=>PersonalRoots.Contains(path.Split('/')[0],StringComparer.OrdinalIgnoreCase)||System.Text.RegularExpressions.Regex.IsMatch(path,"\\A(?:options[^/]*\\.txt|servers\\.dat(?:_old)?|usercache\\.json)\\z",System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-    private static bool Matches(string[]? patterns,string path)=>(patterns??[]).Any(pattern=>System.Text.RegularExpressions.Regex.IsMatch(path,"\\A"+System.Text.RegularExpressions.Regex.Escape(pattern).Replace("\\*\\*","{ALL}").Replace("\\*","[^/]*").Replace("\\?","[^/]").Replace("{ALL}",".*")+"\\z",System.Text.RegularExpressions.RegexOptions.IgnoreCase));
+    public static bool IsPersonal(string path)=>PersonalRoots.Contains(path.Split('/')[0],StringComparer.OrdinalIgnoreCase)||Regex.IsMatch(path,"\\A(?:options[^/]*\\.txt|servers\\.dat(?:_old)?|usercache\\.json)\\z",RegexOptions.IgnoreCase);
+    private static bool Matches(string[]? patterns,string path)=>(patterns??[]).Any(pattern=>Regex.IsMatch(path,"\\A"+Regex.Escape(pattern).Replace("\\*\\*","{ALL}").Replace("\\*","[^/]*").Replace("\\?","[^/]").Replace("{ALL}",".*")+"\\z",RegexOptions.IgnoreCase));
     public static string GameDirectory { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"Oven","minecraft"); } }
     [DllImport("shell32.dll",CharSet=CharSet.Unicode,SetLastError=true)] private static extern IntPtr CommandLineToArgvW(string commandLine,out int count);
     [DllImport("kernel32.dll")] private static extern IntPtr LocalFree(IntPtr memory);
@@ -47,9 +48,9 @@ public static class GameLauncher
     private struct MemoryStatus { public uint Length,Load; public ulong TotalPhysical,AvailablePhysical,TotalPageFile,AvailablePageFile,TotalVirtual,AvailableVirtual,AvailableExtended; }
     public static void ValidateManifest(GameManifest? pack)
     {
-        if(pack==null||pack.Minecraft!="1.21.1"||pack.Java!=21||!System.Text.RegularExpressions.Regex.IsMatch(pack.NeoForge??"","\\A21\\.1\\.[0-9]{1,5}\\z")||!System.Text.RegularExpressions.Regex.IsMatch(pack.Id??"","\\A[A-Za-z0-9_.-]{1,80}\\z")||!System.Text.RegularExpressions.Regex.IsMatch(pack.ServerHost??"","\\A[A-Za-z0-9][A-Za-z0-9.-]{0,252}\\z")||pack.ServerPort<1||pack.ServerPort>65535||pack.Files==null||pack.Files.Length>10000) throw new InvalidDataException("Сервер вернул неподдерживаемую сборку.");
+        if(pack==null||pack.Minecraft!="1.21.1"||pack.Java!=21||!Regex.IsMatch(pack.NeoForge??"","\\A21\\.1\\.[0-9]{1,5}\\z")||!Regex.IsMatch(pack.Id??"","\\A[A-Za-z0-9_.-]{1,80}\\z")||!Regex.IsMatch(pack.ServerHost??"","\\A[A-Za-z0-9][A-Za-z0-9.-]{0,252}\\z")||pack.ServerPort<1||pack.ServerPort>65535||pack.Files==null||pack.Files.Length>10000) throw new InvalidDataException("Сервер вернул неподдерживаемую сборку.");
         ValidateFile(pack.Installer);ValidateFile(pack.Authlib);
-        if((pack.FirstIgnore??[]).Length>100||pack.Exclusions!=null&&(pack.Exclusions.Length>100||pack.Exclusions.Any(x=>string.IsNullOrEmpty(x)||x.Length>200||x.Contains("..")||!System.Text.RegularExpressions.Regex.IsMatch(x,"\\A[A-Za-z0-9_./*?-]+\\z"))))throw new InvalidDataException("Некорректные исключения сборки.");
+        if((pack.FirstIgnore??[]).Length>100||pack.Exclusions!=null&&(pack.Exclusions.Length>100||pack.Exclusions.Any(x=>string.IsNullOrEmpty(x)||x.Length>200||x.Contains("..")||!Regex.IsMatch(x,"\\A[A-Za-z0-9_./*?-]+\\z"))))throw new InvalidDataException("Некорректные исключения сборки.");
         if((pack.FirstIgnore??[]).Any(x=>string.IsNullOrWhiteSpace(x)||x.Length>200||x.Contains("..")||x.Contains("\\")))throw new InvalidDataException("Некорректный .firstignore.");
         var seen=new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach(var f in pack.Files){ValidateFile(f);SafePackPath(GameDirectory,f.Path);if(!seen.Add(f.Path))throw new InvalidDataException("В сборке повторяется путь файла.");}
@@ -66,10 +67,10 @@ public static class GameLauncher
     private static void ValidateFile(PackFile? file) { if(file!=null&&HashPattern.IsMatch(file.Sha256??"")&&file.Url=="api:"+file.Sha256)return;if(file==null||!HashPattern.IsMatch(file.Sha256??"")||!Uri.TryCreate(file.Url,UriKind.Absolute,out var u)||u.Scheme!="https"||!string.IsNullOrEmpty(u.UserInfo)||!string.IsNullOrEmpty(u.Fragment))throw new InvalidDataException("Файл сборки должен иметь HTTPS-адрес и SHA-256."); }
     public static string SafePackPath(string root,string relative)
     {
-        if(string.IsNullOrEmpty(relative)||relative.Length>200||!System.Text.RegularExpressions.Regex.IsMatch(relative,"\\A[\\p{L}\\p{N} _./()+@-]+\\z")||IsRuntime(relative))throw new InvalidDataException("Недопустимый путь файла сборки.");
+        if(string.IsNullOrEmpty(relative)||relative.Length>200||!Regex.IsMatch(relative,"\\A[\\p{L}\\p{N} _./()+@-]+\\z")||IsRuntime(relative))throw new InvalidDataException("Недопустимый путь файла сборки.");
         // Windows drops trailing dots and spaces and maps device names such as CON or NUL
         // specially, so those segments are refused.
-        foreach(var part in relative.Split('/'))if(part=="."||part==".."||part.Length==0||part.EndsWith(".")||part.EndsWith(" ")||System.Text.RegularExpressions.Regex.IsMatch(part,"\\A(?:CON|PRN|AUX|NUL|COM[1-9]|LPT[1-9])(?:\\.|$)",System.Text.RegularExpressions.RegexOptions.IgnoreCase))throw new InvalidDataException("Недопустимый путь файла сборки.");
+        foreach(var part in relative.Split('/'))if(part=="."||part==".."||part.Length==0||part.EndsWith(".")||part.EndsWith(" ")||Regex.IsMatch(part,"\\A(?:CON|PRN|AUX|NUL|COM[1-9]|LPT[1-9])(?:\\.|$)",RegexOptions.IgnoreCase))throw new InvalidDataException("Недопустимый путь файла сборки.");
         // The trailing separator keeps a sibling such as "minecraft2" from passing the prefix
         // test.
         var full=Path.GetFullPath(Path.Combine(root,relative.Replace('/',Path.DirectorySeparatorChar)));var rootFull=Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar);if(!full.StartsWith(rootFull+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase))throw new InvalidDataException("Файл находится вне папки игры.");
@@ -141,7 +142,7 @@ public static class GameLauncher
     /// <summary>
     /// Uses the same glob translation as Matches, applied to the pack's Exclusions.
     /// </summary>
-    public static bool IsExcluded(GameManifest pack,string relative) => (pack.Exclusions??[]).Any(pattern=>System.Text.RegularExpressions.Regex.IsMatch(relative,"\\A"+System.Text.RegularExpressions.Regex.Escape(pattern).Replace("\\*\\*","{ALL}").Replace("\\*","[^/]*").Replace("\\?","[^/]").Replace("{ALL}",".*")+"\\z",System.Text.RegularExpressions.RegexOptions.IgnoreCase));
+    public static bool IsExcluded(GameManifest pack,string relative) => (pack.Exclusions??[]).Any(pattern=>Regex.IsMatch(relative,"\\A"+Regex.Escape(pattern).Replace("\\*\\*","{ALL}").Replace("\\*","[^/]*").Replace("\\?","[^/]").Replace("{ALL}",".*")+"\\z",RegexOptions.IgnoreCase));
     private static IEnumerable<string> PackFiles(string directory,bool top=true)
     {
         if(!Directory.Exists(directory))yield break;CheckReparse(directory);
@@ -202,7 +203,7 @@ public static class GameLauncher
         // first token by program-name rules, so the prefix makes every real argument use the
         // normal quoting rules. Each argument is then written quoted, with backslashes, quotes and
         // control characters escaped, one per line, in the form a Java @argument file reads back.
-        try {var builder=new System.Text.StringBuilder();for(int i=1;i<count;i++){string arg=Marshal.PtrToStringUni(Marshal.ReadIntPtr(argv,i*IntPtr.Size))!;builder.Append('"').Append(arg.Replace("\\","\\\\").Replace("\"","\\\"").Replace("\r","\\r").Replace("\n","\\n").Replace("\t","\\t")).AppendLine("\"");}return builder.ToString();}finally{LocalFree(argv);}
+        try {var builder=new StringBuilder();for(int i=1;i<count;i++){string arg=Marshal.PtrToStringUni(Marshal.ReadIntPtr(argv,i*IntPtr.Size))!;builder.Append('"').Append(arg.Replace("\\","\\\\").Replace("\"","\\\"").Replace("\r","\\r").Replace("\n","\\n").Replace("\t","\\t")).AppendLine("\"");}return builder.ToString();}finally{LocalFree(argv);}
     }
     public static IDisposable StartPrivate(Process process)
     {

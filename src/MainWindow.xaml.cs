@@ -15,6 +15,7 @@ using System.Windows.Controls;
 using System.Windows.Automation;
 using System.Windows.Input;
 using System.Windows.Media;
+using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using System.Xml;
 using Microsoft.Win32;
@@ -106,7 +107,7 @@ public partial class MainWindow : Window
                     // continuing startup.
                     if (await LauncherUpdater.CheckAsync(LauncherSettings.Load(), label => LoginSubmit.Content = label))
                     {
-                        System.Windows.Application.Current.Shutdown();
+                        Application.Current.Shutdown();
                         return;
                     }
                 }
@@ -211,7 +212,7 @@ public partial class MainWindow : Window
         // Corners are square when maximized so the frame meets the screen edges.
         double radius = WindowState == WindowState.Maximized ? 0 : 28;
         WindowFrame.CornerRadius = new CornerRadius(radius);
-        WindowContent.Clip = new System.Windows.Media.RectangleGeometry(
+        WindowContent.Clip = new RectangleGeometry(
             new Rect(0, 0, WindowContent.ActualWidth, WindowContent.ActualHeight),
             Math.Max(0, radius - 1), Math.Max(0, radius - 1));
     }
@@ -223,10 +224,10 @@ public partial class MainWindow : Window
         Dispatcher.BeginInvoke(new Action(() =>
         {
             string output = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "preview.png");
-            var bitmap = new System.Windows.Media.Imaging.RenderTargetBitmap((int)ActualWidth, (int)ActualHeight, 96, 96, PixelFormats.Pbgra32);
+            var bitmap = new RenderTargetBitmap((int)ActualWidth, (int)ActualHeight, 96, 96, PixelFormats.Pbgra32);
             bitmap.Render(this);
-            var encoder = new System.Windows.Media.Imaging.PngBitmapEncoder();
-            encoder.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(bitmap));
+            var encoder = new PngBitmapEncoder();
+            encoder.Frames.Add(BitmapFrame.Create(bitmap));
             using (var file = File.Create(output)) encoder.Save(file);
             Close();
         }), DispatcherPriority.ApplicationIdle);
@@ -464,8 +465,8 @@ public partial class MainWindow : Window
         PlayButton.Visibility = signedIn ? Visibility.Visible : Visibility.Collapsed;
         ProfileStatus.Text = rank == "premium" ? "Premium" : rank == "pro" ? "Pro" : "Игрок";
         var converter = new BrushConverter();
-        ProfileStatus.Foreground = (System.Windows.Media.Brush)converter.ConvertFromString(rank == "premium" ? "#FFF0C5" : rank == "pro" ? "#CAF7D7" : "#C3C3C3");
-        RankBadge.BorderBrush = (System.Windows.Media.Brush)converter.ConvertFromString(rank == "premium" ? "#A98A4C" : rank == "pro" ? "#437F5A" : "#3D3D3D");
+        ProfileStatus.Foreground = (Brush)converter.ConvertFromString(rank == "premium" ? "#FFF0C5" : rank == "pro" ? "#CAF7D7" : "#C3C3C3");
+        RankBadge.BorderBrush = (Brush)converter.ConvertFromString(rank == "premium" ? "#A98A4C" : rank == "pro" ? "#437F5A" : "#3D3D3D");
         string[] colors = rank == "premium" ? new[] { "#72542D", "#4A3926", "#635033" } : rank == "pro" ? new[] { "#28543C", "#1C352A", "#284735" } : new[] { "#292929", "#252525", "#292929" };
         var group = new LinearGradientBrush { StartPoint = new Point(0, 0), EndPoint = new Point(1, 1) };
         // Offsets are 0, 0.5 and 1, spreading the three colours evenly along the diagonal.
@@ -508,7 +509,7 @@ public partial class MainWindow : Window
         LoginName.Text = "";
         ExitButton.Visibility = Visibility.Collapsed;
         // Restores the default skin bundled with the application for the guest view.
-        using var stream = System.Windows.Application.GetResourceStream(new Uri("pack://application:,,,/Oven Launcher;component/Assets/steve.png")).Stream;
+        using var stream = Application.GetResourceStream(new Uri("pack://application:,,,/Oven Launcher;component/Assets/steve.png")).Stream;
         Character.LoadSkin(stream);
         Character.SetSlim(false);
         ProfileFace.Source = Character.FaceBitmap;
@@ -519,8 +520,8 @@ public partial class MainWindow : Window
     {
         // Starts the dialog from the current skin re-encoded as PNG. "Install" without choosing a
         // file then re-uploads the current look with the selected model.
-        var encoder = new System.Windows.Media.Imaging.PngBitmapEncoder();
-        encoder.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(Character.SkinBitmap));
+        var encoder = new PngBitmapEncoder();
+        encoder.Frames.Add(BitmapFrame.Create(Character.SkinBitmap));
         using (var memory = new MemoryStream())
         {
             encoder.Save(memory);
@@ -590,7 +591,7 @@ public partial class MainWindow : Window
         DialogAction.Width = mode == "skin" ? 200 : (admin ? 136 : double.NaN);
         DialogAction.HorizontalAlignment = mode == "skin" || admin ? HorizontalAlignment.Right : HorizontalAlignment.Stretch;
         DialogAction.Style = (Style)FindResource(admin ? "DoneButtonStyle" : mode == "skin" ? "SkinInstallStyle" : "PlayButtonStyle");
-        DialogAction.Background = (System.Windows.Media.Brush)FindResource(admin ? "DoneBackground" : mode == "skin" ? "SkinInstallBackground" : "LaunchBackground");
+        DialogAction.Background = (Brush)FindResource(admin ? "DoneBackground" : mode == "skin" ? "SkinInstallBackground" : "LaunchBackground");
         DialogAction.Foreground = new SolidColorBrush(admin ? Color.FromRgb(239, 239, 239) : mode == "skin" ? Color.FromRgb(35, 35, 35) : Color.FromRgb(241, 214, 190));
         DialogAction.Content = mode == "skin" ? "Установить скин" : mode == "profile" ? "Сохранить" : "Готово";
         Overlay.Visibility = Visibility.Visible;
