@@ -187,7 +187,7 @@ namespace Oven.Launcher
 			// The version must be exactly three numeric parts, the hash 64 lowercase hex
 			// characters, and the size 2 bytes to 256 MiB. Expires is in Unix seconds and must not
 			// be in the past.
-			var release=Read<LauncherRelease>(payload);Version _version;if(!Version.TryParse(release.Version,out _version) || !Regex.IsMatch(release.Version??"","\\A[0-9]+\\.[0-9]+\\.[0-9]+\\z") || !Regex.IsMatch(release.Hash??"","\\A[0-9a-f]{64}\\z") || release.Size<2 || release.Size>268435456 || release.Expires < DateTimeOffset.UtcNow.ToUnixTimeSeconds()) throw new InvalidDataException("Invalid or expired release");
+			var release=Read<LauncherRelease>(payload);if(!Version.TryParse(release.Version,out _) || !Regex.IsMatch(release.Version??"","\\A[0-9]+\\.[0-9]+\\.[0-9]+\\z") || !Regex.IsMatch(release.Hash??"","\\A[0-9a-f]{64}\\z") || release.Size<2 || release.Size>268435456 || release.Expires < DateTimeOffset.UtcNow.ToUnixTimeSeconds()) throw new InvalidDataException("Invalid or expired release");
 			return release;
 		}
 		private static void SafeDirectory(string directory)
@@ -249,7 +249,7 @@ namespace Oven.Launcher
 		{
 			// Returns false only when this is not a helper run. Every helper run returns true,
 			// even after a failure.
-			if(args.Length==0||args[0]!="--apply-update")return false;string target=null;bool launched=false;
+			if(args.Length==0||args[0]!="--apply-update")return false;string validTarget=null;bool launched=false;
 			try
 			{
 				if(args.Length!=4)throw new InvalidDataException("Invalid updater invocation");
@@ -257,27 +257,27 @@ namespace Oven.Launcher
 				// The helper must run from a folder inside UpdateRoot, and the trailing separator
 				// keeps a sibling folder with a matching prefix from passing.
 				if(!updater.StartsWith(UpdateRoot+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase))throw new InvalidDataException("Invalid updater location");
-				string target2=Path.GetFullPath(args[3]);SafeDirectory(Path.GetDirectoryName(target2));
-				if(!IsLauncherExecutable(target2)||!File.Exists(target2))throw new InvalidDataException("Invalid update target");target=target2;
+				string target=Path.GetFullPath(args[3]);SafeDirectory(Path.GetDirectoryName(target));
+				if(!IsLauncherExecutable(target)||!File.Exists(target))throw new InvalidDataException("Invalid update target");validTarget=target;
 				LauncherRelease release=Verify(File.ReadAllBytes(Path.Combine(updater,"release.json")));
 				// The signed version is checked against the installed file, so a replayed older
 				// but still unexpired release cannot downgrade the launcher.
-				if(new Version(release.Version)<=new Version(FileVersionInfo.GetVersionInfo(target2).FileVersion))throw new InvalidDataException("Downgrade refused");
+				if(new Version(release.Version)<=new Version(FileVersionInfo.GetVersionInfo(target).FileVersion))throw new InvalidDataException("Downgrade refused");
 				string artifact=Path.Combine(updater,"release.exe");VerifyArtifact(artifact,release);
 				// PID plus start ticks pin down the exact launcher that spawned this helper, since
 				// a PID alone can be reused. ArgumentException means the process already exited,
 				// which is fine because the file is then free to replace.
-				try{using(Process parent=Process.GetProcessById(int.Parse(args[1]))){if(parent.StartTime.ToUniversalTime().Ticks!=long.Parse(args[2])||!string.Equals(parent.MainModule.FileName,target2,StringComparison.OrdinalIgnoreCase))throw new InvalidDataException("Updater parent mismatch");if(!parent.WaitForExit(30000))throw new IOException("Launcher did not close");}}
+				try{using(Process parent=Process.GetProcessById(int.Parse(args[1]))){if(parent.StartTime.ToUniversalTime().Ticks!=long.Parse(args[2])||!string.Equals(parent.MainModule.FileName,target,StringComparison.OrdinalIgnoreCase))throw new InvalidDataException("Updater parent mismatch");if(!parent.WaitForExit(30000))throw new IOException("Launcher did not close");}}
 				catch(ArgumentException){}
 				// Stage a copy beside the target so File.Replace works within one volume, and
 				// re-verify it there so a changed copy is never swapped in. The old executable
 				// stays at ".previous" for rollback.
-				string staged=target2+"."+Guid.NewGuid().ToString("N")+".new",previous=target2+".previous";File.Copy(artifact,staged);VerifyArtifact(staged,release);File.Replace(staged,target2,previous);
+				string staged=target+"."+Guid.NewGuid().ToString("N")+".new",previous=target+".previous";File.Copy(artifact,staged);VerifyArtifact(staged,release);File.Replace(staged,target,previous);
 				string ready=Path.Combine(updater,"ready");
 				try
 				{
-					ProcessStartInfo startInfo=new ProcessStartInfo(target2,"--update-ready \""+ready+"\"");
-					startInfo.UseShellExecute=false;startInfo.WorkingDirectory=Path.GetDirectoryName(target2);
+					ProcessStartInfo startInfo=new ProcessStartInfo(target,"--update-ready \""+ready+"\"");
+					startInfo.UseShellExecute=false;startInfo.WorkingDirectory=Path.GetDirectoryName(target);
 					using(Process child=Process.Start(startInfo))
 					{
 						// Waits up to 120 × 250 ms = 30 s for the new launcher to write the ready
@@ -296,7 +296,7 @@ namespace Oven.Launcher
 					// Rollback puts ".previous" back over the target and restarts with
 					// --skip-update-once so the restored launcher does not download the same
 					// release again straight away.
-					File.Replace(previous,target2,null);Process.Start(new ProcessStartInfo(target2,"--skip-update-once") {UseShellExecute=false});launched=true;
+					File.Replace(previous,target,null);Process.Start(new ProcessStartInfo(target,"--skip-update-once") {UseShellExecute=false});launched=true;
 					LauncherLog.Event("update.rolled_back");
 					throw;
 				}
@@ -307,7 +307,7 @@ namespace Oven.Launcher
 				// Only restart here when nothing has been launched yet and the target passed
 				// validation. If rollback already started the old launcher, a second copy would be
 				// started.
-				if(!launched&&target!=null)try{Process.Start(new ProcessStartInfo(target,"--skip-update-once") {UseShellExecute=false});}
+				if(!launched&&validTarget!=null)try{Process.Start(new ProcessStartInfo(validTarget,"--skip-update-once") {UseShellExecute=false});}
 				catch(Exception restart){LauncherLog.Event("update.restart_failed",restart);}
 			}
 			return true;
