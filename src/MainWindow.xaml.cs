@@ -70,7 +70,7 @@ public partial class MainWindow : Window
             rank = "pro";
         if (Array.IndexOf(args, "--premium") >= 0)
             rank = "premium";
-        UpdateRankBadge();
+        UpdateAccountView();
         FontFamily = new FontFamily("Segoe UI");
         FontSize = 14;
         if (Array.IndexOf(Environment.GetCommandLineArgs(), "--render-preview") >= 0)
@@ -167,7 +167,7 @@ public partial class MainWindow : Window
             Profile_Click(this, new RoutedEventArgs());
         if (Array.IndexOf(Environment.GetCommandLineArgs(), "--render-preview") >= 0 && Array.IndexOf(Environment.GetCommandLineArgs(), "--loading-preview") >= 0)
         {
-            UpdateRankBadge();
+            UpdateAccountView();
             Play_Click(this, new RoutedEventArgs());
             LaunchProgress.Value = 42;
             Tick(this, EventArgs.Empty);
@@ -406,7 +406,7 @@ public partial class MainWindow : Window
         account = user;
         ProfileName.Text = user.Username;
         rank = user.Rank;
-        UpdateRankBadge();
+        UpdateAccountView();
     }
 
     private async Task<bool> RefreshAccountAsync()
@@ -453,10 +453,10 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Despite its name, this also drives the signed-in/out layout: main content enabled, login
-    /// overlay, exit and play buttons. Every change to signedIn or gameProcess must call it.
+    /// Drives the signed-in/out layout (main content enabled, login overlay, exit and play buttons)
+    /// as well as the rank badge. Every change to signedIn or gameProcess must call it.
     /// </summary>
-    private void UpdateRankBadge()
+    private void UpdateAccountView()
     {
         MainContent.IsEnabled = signedIn;
         LoginOverlay.Visibility = signedIn ? Visibility.Collapsed : Visibility.Visible;
@@ -504,7 +504,7 @@ public partial class MainWindow : Window
         ProfileName.Text = "Гость";
         rank = "player"; 
         launchCancellation?.Cancel();
-        UpdateRankBadge();
+        UpdateAccountView();
         NameInput.Text = "";
         LoginName.Text = "";
         ExitButton.Visibility = Visibility.Collapsed;
@@ -585,14 +585,14 @@ public partial class MainWindow : Window
         SkinPanel.Visibility = mode == "skin" ? Visibility.Visible : Visibility.Collapsed;
         DialogShell.Width = mode == "skin" ? 640 : (mode == "settings" ? 580 : 460);
         DialogCancel.Visibility = mode == "skin" ? Visibility.Visible : Visibility.Collapsed;
-        // In this method, "admin" means any dialog other than skin or profile (settings, about,
-        // account). All of these share the compact "Done" button.
-        bool admin = mode != "skin" && mode != "profile";
-        DialogAction.Width = mode == "skin" ? 200 : (admin ? 136 : double.NaN);
-        DialogAction.HorizontalAlignment = mode == "skin" || admin ? HorizontalAlignment.Right : HorizontalAlignment.Stretch;
-        DialogAction.Style = (Style)FindResource(admin ? "DoneButtonStyle" : mode == "skin" ? "SkinInstallStyle" : "PlayButtonStyle");
-        DialogAction.Background = (Brush)FindResource(admin ? "DoneBackground" : mode == "skin" ? "SkinInstallBackground" : "LaunchBackground");
-        DialogAction.Foreground = new SolidColorBrush(admin ? Color.FromRgb(239, 239, 239) : mode == "skin" ? Color.FromRgb(35, 35, 35) : Color.FromRgb(241, 214, 190));
+        // Every dialog other than skin or profile (settings, about, account) shares the compact
+        // "Done" button.
+        bool doneDialog = mode != "skin" && mode != "profile";
+        DialogAction.Width = mode == "skin" ? 200 : (doneDialog ? 136 : double.NaN);
+        DialogAction.HorizontalAlignment = mode == "skin" || doneDialog ? HorizontalAlignment.Right : HorizontalAlignment.Stretch;
+        DialogAction.Style = (Style)FindResource(doneDialog ? "DoneButtonStyle" : mode == "skin" ? "SkinInstallStyle" : "PlayButtonStyle");
+        DialogAction.Background = (Brush)FindResource(doneDialog ? "DoneBackground" : mode == "skin" ? "SkinInstallBackground" : "LaunchBackground");
+        DialogAction.Foreground = new SolidColorBrush(doneDialog ? Color.FromRgb(239, 239, 239) : mode == "skin" ? Color.FromRgb(35, 35, 35) : Color.FromRgb(241, 214, 190));
         DialogAction.Content = mode == "skin" ? "Установить скин" : mode == "profile" ? "Сохранить" : "Готово";
         Overlay.Visibility = Visibility.Visible;
         KeyboardNavigation.SetTabNavigation(Overlay, KeyboardNavigationMode.Cycle);
@@ -624,7 +624,7 @@ public partial class MainWindow : Window
             ProfileName.Text = NameInput.Text;
             signedIn = true;
             rank = RankPremium.IsChecked == true ? "premium" : RankPro.IsChecked == true ? "pro" : "player";
-            UpdateRankBadge();
+            UpdateAccountView();
             ExitButton.Visibility = Visibility.Visible;
         }
         if (dialogMode == "skin" && pendingSkin != null)
@@ -789,7 +789,7 @@ public partial class MainWindow : Window
             // ClearAccount has already reset the UI, and the login overlay must stay in place.
             if (generation == sessionGeneration)
             {
-                UpdateRankBadge();
+                UpdateAccountView();
                 if (!refreshFailed) ResetLaunch();
             }
             // With "close after launch" the window was hidden while the game ran. A hidden
